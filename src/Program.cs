@@ -21,7 +21,7 @@ namespace cmdwatcher
                 return;
             }
 
-            var fullFileName = WorkingDir + "\\" + args[0];
+            var fullFileName = Path.Combine(WorkingDir, args[0]);
             var directory = Path.GetDirectoryName(fullFileName);
             // Lowercased here and on each event name so the match ignores case, as Windows file
             // names do.
@@ -81,6 +81,7 @@ namespace cmdwatcher
             {
                 _curProc.Kill();
             }
+            _curProc?.Dispose();
 
             // Running through cmd.exe /C allows shell built-ins, pipes and redirection in the
             // command. UseShellExecute must be false for the output redirection to work.

@@ -61,10 +61,12 @@ namespace cmdwatcher.Tests
             Assert.True(_proc.WaitForExit(10000));
         }
 
-        [Fact]
-        public void RerunsCommandWhenFileChanges()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void RerunsCommandWhenFileChanges(bool absolutePath)
         {
-            Start("notes.txt cat notes.txt missing.txt");
+            Start((absolutePath ? Path.Combine(_dir, "notes.txt") : "notes.txt") + " cat notes.txt missing.txt");
             ReadTo("Running cmd cat notes.txt missing.txt");
             File.WriteAllText(Path.Combine(_dir, "notes.txt"), "second\n");
             // One write can raise two events; the first run may see the file half written.
@@ -76,6 +78,15 @@ namespace cmdwatcher.Tests
             Assert.Equal("File changed. Rerunning command", run[0]);
             Assert.Contains("second", run);
             Assert.Contains(run, line => line.StartsWith("cat:") && line.Contains("missing.txt"));
+
+            // Each run releases the last one's pipes, so one more run holds no more open files.
+            Func<int> openFiles = () => Directory.GetFileSystemEntries("/proc/" + _proc.Id + "/fd").Length;
+            Thread.Sleep(1000);
+            var open = openFiles();
+            File.WriteAllText(Path.Combine(_dir, "notes.txt"), "third\n");
+            ReadTo("Proc finished");
+            Thread.Sleep(1000);
+            Assert.Equal(open, openFiles());
         }
 
         [Fact]
