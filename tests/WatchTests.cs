@@ -68,13 +68,9 @@ namespace cmdwatcher.Tests
         {
             Start((absolutePath ? Path.Combine(_dir, "notes.txt") : "notes.txt") + " cat notes.txt missing.txt");
             ReadTo("Running cmd cat notes.txt missing.txt");
-            File.WriteAllText(Path.Combine(_dir, "notes.txt"), "second\n");
-            // One write can raise two events; the first run may see the file half written.
+            // An append is one write and raises one event; a truncating write raises two, whose runs overlap.
+            File.AppendAllText(Path.Combine(_dir, "notes.txt"), "second\n");
             var run = ReadTo("Proc finished");
-            if (!run.Contains("second"))
-            {
-                run = ReadTo("Proc finished");
-            }
             Assert.Equal("File changed. Rerunning command", run[0]);
             Assert.Contains("second", run);
             Assert.Contains(run, line => line.StartsWith("cat:") && line.Contains("missing.txt"));
@@ -83,7 +79,7 @@ namespace cmdwatcher.Tests
             Func<int> openFiles = () => Directory.GetFileSystemEntries("/proc/" + _proc.Id + "/fd").Length;
             Thread.Sleep(1000);
             var open = openFiles();
-            File.WriteAllText(Path.Combine(_dir, "notes.txt"), "third\n");
+            File.AppendAllText(Path.Combine(_dir, "notes.txt"), "third\n");
             ReadTo("Proc finished");
             Thread.Sleep(1000);
             Assert.Equal(open, openFiles());
